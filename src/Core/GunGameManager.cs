@@ -218,7 +218,7 @@ namespace GunGamePlus.Core
 
                     // This branch also covers an unresolved killer (-1), not only self-kills.
                     // Demotion stops at 0 kills and, here, only updates the count and chat.
-                    if (GunGameConfig.SuicidePenalty.Value == GunGameSuicidePenalty.Demote)
+                    if (GunGameConfig.SuicidePenalty.Value == SuicidePenaltyMode.Demote)
                     {
                         int currentKills = GetPlayerKillCount(victimId);
                         int newKills = Mathf.Max(0, currentKills - 1);

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using FishNet;
+using GunGamePlus;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GunGamePlus.Tests
+{
+    /// <summary>
+    /// The game as the host runs it: one plug-in for the whole run, loaded as the mod loader does,
+    /// and a fresh map with default settings for each test.
+    /// </summary>
+    public static class World
+    {
+        public static GunGamePlugin Plugin { get; private set; }
+        static StringWriter output;
+
+        /// <summary>What the game printed since the map was built.</summary>
+        public static string Output => output.ToString();
+
+        public static void Start()
+        {
+            output = new StringWriter();
+            Console.SetOut(output);
+            Map.Build();
+            InstanceFinder.NetworkManager.StartHost();
+            if (Plugin == null)
+            {
+                var loader = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(loader);
+                Plugin = loader.AddComponent<GunGamePlugin>();
+            }
+            foreach (var entry in Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue;
+            SceneManager.LoadScene("Map1");
+            Runtime.Run(12f);
+        }
+
+        public static void Set(string key, string value)
+        {
+            foreach (var entry in Plugin.Config.Entries)
+                if (entry.Key == key) entry.SetSerializedValue(value);
+        }
+
+        public static PlayerHealth Health(ClientInstance ci) => ci.GetComponent<PlayerManager>().player.GetComponent<PlayerHealth>();
+        public static PlayerPickup Pickup(ClientInstance ci) => ci.GetComponent<PlayerManager>().player.GetComponent<PlayerPickup>();
+        public static string InHand(ClientInstance ci) => Pickup(ci).sync___get_value_objInHand()?.name;
+    }
+}
