@@ -36,7 +36,7 @@ namespace GunGamePlus.Core
 
         /// <summary>
         /// Per-player cooldown so a player only has one respawn in flight.
-        /// Each entry expires after 3s.
+        /// Each entry holds when the respawn is due and expires 3s after it.
         /// </summary>
         private static readonly Dictionary<int, float> RespawnsInProgress = new Dictionary<int, float>();
 
@@ -174,8 +174,8 @@ namespace GunGamePlus.Core
         {
             if (RespawnsInProgress.TryGetValue(playerId, out float startTime))
             {
-                // The 3s window runs on unscaled time, while the coroutine's delay is a scaled
-                // WaitForSeconds. If the delay exceeds 3s, or time is slowed, the entry lapses
+                // The 3s window runs on unscaled time from when the respawn is due, while the
+                // coroutine's delay is a scaled WaitForSeconds. If time is slowed, the entry lapses
                 // before the respawn runs and a later ScheduleRespawn can start a second
                 // coroutine; the sequence check then makes the earlier one exit.
                 if (Time.unscaledTime - startTime < 3f)
@@ -198,7 +198,6 @@ namespace GunGamePlus.Core
 
             if (IsRespawnInProgress(playerId)) return;
 
-            RespawnsInProgress[playerId] = Time.unscaledTime;
             if (!RespawnSequence.ContainsKey(playerId)) RespawnSequence[playerId] = 0;
             // Each schedule bumps the player's counter. A coroutine holding an older value exits
             // after its wait instead of spawning a second character.
@@ -208,6 +207,7 @@ namespace GunGamePlus.Core
             // come back at different times. Example: a configured delay of 2 for player 5 gives 2
             // + 0.6 = 2.6s. The 0.25s floor applies to the configured part only.
             float delay = Mathf.Max(0.25f, GunGameConfig.RespawnDelay.Value) + (playerId * 0.12f);
+            RespawnsInProgress[playerId] = Time.unscaledTime + delay;
 
             MonoBehaviour owner = GunGamePlugin.Instance ?? (MonoBehaviour)GameManager.Instance;
             if (owner != null)
