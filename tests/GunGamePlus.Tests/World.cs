@@ -39,6 +39,21 @@ namespace GunGamePlus.Tests
             Runtime.Run(12f);
         }
 
+        /// <summary>Players join and the game runs until they are spawned and armed.</summary>
+        public static ClientInstance[] Join(params string[] names)
+        {
+            var players = new ClientInstance[names.Length];
+            for (int i = 0; i < names.Length; i++) players[i] = Map.Join(names[i]);
+            Runtime.Run(2f);
+            return players;
+        }
+
+        /// <summary>A shoots B with what A holds in the right hand.</summary>
+        public static void Shoot(ClientInstance a, ClientInstance b, float damage)
+        {
+            Pickup(a).sync___get_value_objInHand().GetComponent<Weapon>().Shoot(Health(b), damage);
+        }
+
         public static void Set(string key, string value)
         {
             foreach (var entry in Plugin.Config.Entries)

@@ -1,0 +1,126 @@
+using GunGamePlus.Config;
+using GunGamePlus.Core;
+using UnityEngine;
+using Xunit;
+
+namespace GunGamePlus.Tests
+{
+    /// <summary>Jobs 2 to 4: kill and climb, win, suicide penalty, and the rules of kill credit.</summary>
+    public class KillTests
+    {
+        [Fact]
+        public void A_kill_credits_the_killer_once_and_hands_the_next_tier()
+        {
+            World.Start();
+            var p = World.Join("A", "B", "C");
+            ClientInstance a = p[0];
+
+            World.Shoot(a, p[1], 100f);
+            Runtime.Run(0.5f);
+
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(a.PlayerId));
+            Assert.Contains("A has reached: Pistols (Revolver) [2/20]", World.Output);
+            Assert.Equal("Revolver(Clone)", World.InHand(a));
+            Assert.True(GunGameWeaponManager.IsDropProtected(a.PlayerId));
+        }
+
+        [Fact]
+        public void The_killer_is_found_from_the_killer_field_then_a_recent_hit_then_the_only_other_player()
+        {
+            World.Start();
+            var p = World.Join("A", "B", "C");
+            PlayerHealth c = World.Health(p[2]);
+
+            c.SetKiller(World.Health(p[1]).transform);
+            GunGameManager.RecordAttacker(p[2].PlayerId, p[0].PlayerId);
+            Assert.Equal(p[1].PlayerId, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
+
+            c.killer = null;
+            Assert.Equal(p[0].PlayerId, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
+
+            Runtime.Run(15.2f);
+            Assert.Equal(-1, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
+
+            World.Start();
+            var two = World.Join("A", "B");
+            World.Health(two[0]).SetKiller(World.Health(two[0]).transform);
+            World.Health(two[0]).ExplodeServer();
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(two[1].PlayerId));
+        }
+
+        [Fact]
+        public void A_killer_is_credited_once_in_0_2_s_and_a_death_once_in_0_3_s()
+        {
+            World.Start();
+            var p = World.Join("A", "B", "C");
+
+            World.Shoot(p[0], p[1], 100f);
+            World.Shoot(p[0], p[2], 100f);
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
+
+            Runtime.Run(0.24f);
+            GunGameManager.HandlePlayerDeath(p[1].PlayerId);
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
+
+            Runtime.Run(0.1f);
+            GunGameManager.HandlePlayerDeath(p[1].PlayerId);
+            Assert.Equal(2, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
+        }
+
+        [Fact]
+        public void The_tier_stops_at_the_last_tier()
+        {
+            World.Start();
+            World.Set("KillsToWin", "3");
+            var p = World.Join("A");
+            for (int i = 0; i < 5; i++) GunGameManager.SimulateLocalKill(p[0].PlayerId);
+
+            Assert.Equal(2, GunGameManager.GetCurrentTierIndex(p[0].PlayerId));
+        }
+
+        [Fact]
+        public void The_winning_kill_ends_the_round_changes_the_scene_and_resets_the_match()
+        {
+            World.Start();
+            World.Set("KillsToWin", "2");
+            var p = World.Join("A", "B", "C");
+
+            World.Shoot(p[0], p[1], 100f);
+            Runtime.Run(0.5f);
+            World.Shoot(p[0], p[2], 100f);
+            Runtime.Run(1f);
+            Assert.Contains("A killed C with Revolver — WINS THE MATCH!", World.Output);
+            Assert.Equal("Revolver(Clone)", World.InHand(p[0]));
+
+            Runtime.Run(6f);
+            Assert.Contains("[game] Round won by team 0", World.Output);
+            Assert.Contains("[game] Round ended, won by team 0", World.Output);
+            Assert.Contains("[game] Scene loaded: Map2", World.Output);
+            foreach (var player in p)
+            {
+                Assert.Equal(0, GunGameManager.GetPlayerKillCount(player.PlayerId));
+                Assert.Equal("Pistol(Clone)", World.InHand(player));
+            }
+        }
+
+        [Fact]
+        public void A_suicide_is_announced_or_with_Demote_lowers_the_tier_but_not_below_the_first()
+        {
+            World.Start();
+            var p = World.Join("A", "B", "C");
+            World.Health(p[0]).SetKiller(World.Health(p[0]).transform);
+            World.Health(p[0]).ExplodeServer();
+            Assert.Contains("A killed themselves", World.Output);
+
+            World.Set("SuicidePenalty", "Demote");
+            GunGameManager.SimulateLocalKill(p[1].PlayerId);
+            GunGameManager.SimulateLocalKill(p[1].PlayerId);
+            World.Health(p[1]).ExplodeServer();
+            World.Health(p[2]).ExplodeServer();
+
+            Assert.Contains("B demoted to: Pistols (Revolver) [2/20]", World.Output);
+            Assert.Equal(1, GunGameManager.GetCurrentTierIndex(p[1].PlayerId));
+            Assert.Equal(0, GunGameManager.GetCurrentTierIndex(p[2].PlayerId));
+        }
+    }
+}
