@@ -8,6 +8,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using FishNet;
 using GunGamePlus;
+using GunGamePlus.Config;
 using GunGamePlus.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -159,6 +160,9 @@ namespace Host
                     $", {(fpc.CanMoveNow ? "can move" : "cannot move")}" +
                     $", at {fpc.transform.position} facing {fpc.transform.eulerAngles.y:0}");
             }
+            Console.WriteLine("ladder: " + string.Join(", ", Enumerable.Range(0, GunGameConfig.GetActiveTierCount()).Select(t =>
+                $"{t + 1} {GunGameConfig.GetCategoryNameForTier(t)} {GunGameConfig.GetPrimaryWeaponName(t)}" +
+                (GunGameConfig.GetSecondaryWeaponName(t) == "None" ? "" : "+" + GunGameConfig.GetSecondaryWeaponName(t)))));
             FirstPersonController local = ClientInstance.Instance ? ClientInstance.Instance.GetComponent<PlayerManager>().player : null;
             Camera main = GameObject.Find("Main Camera")?.GetComponent<Camera>();
             Console.WriteLine("camera: " + (local && local.playerCamera.enabled ? $"{ClientInstance.Instance.PlayerNameTag}'s player camera"
