@@ -23,8 +23,6 @@ namespace FishNet.Connection
 {
     public class NetworkConnection
     {
-        public NetworkConnection(int clientId) { ClientId = clientId; }
-        public int ClientId { get; }
         /// <summary>True for the connection of this machine's own client.</summary>
         public bool IsLocalClient => InstanceFinder.NetworkManager?.LocalConnection == this;
     }
@@ -34,7 +32,6 @@ namespace FishNet.Managing
 {
     public class NetworkManager : MonoBehaviour
     {
-        readonly List<NetworkConnection> clients = new List<NetworkConnection>();
         public bool IsServer { get; private set; }
         public ServerManager ServerManager { get; } = new ServerManager();
         /// <summary>The host's own client connection.</summary>
@@ -48,12 +45,7 @@ namespace FishNet.Managing
         }
 
         /// <summary>A client connects to the server.</summary>
-        public NetworkConnection AddClient()
-        {
-            var conn = new NetworkConnection(clients.Count);
-            clients.Add(conn);
-            return conn;
-        }
+        public NetworkConnection AddClient() => new NetworkConnection();
     }
 }
 

@@ -105,7 +105,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime => time;
-        public static float deltaTime => Runtime.FrameTime;
     }
 
     public static class Input
@@ -182,7 +181,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value);
 
         /// <summary>A copy's references into the copied hierarchy point at the copies, as Unity does.</summary>
         internal void RemapFields(Dictionary<Object, Object> map)

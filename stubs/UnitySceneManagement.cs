@@ -15,13 +15,9 @@ namespace UnityEngine.SceneManagement
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
-        public static Scene GetActiveScene() => active;
-        static Scene active;
-
         public static void LoadScene(string sceneName)
         {
-            active = new Scene { name = sceneName };
-            sceneLoaded?.Invoke(active, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using FishNet;
 using GunGamePlus;
+using GunGamePlus.Config;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -35,6 +36,8 @@ namespace GunGamePlus.Tests
                 Plugin = loader.AddComponent<GunGamePlugin>();
             }
             foreach (var entry in Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue;
+            for (int i = 0; i < GunGameConfig.MaxWeaponSlots; i++)
+                GunGameConfig.TierCategoryNames[i] = WeaponPool.GetCategoryNameForWeapon(GunGameConfig.PrimaryWeaponSlots[i].Value);
             SceneManager.LoadScene("Map1");
             Runtime.Run(12f);
         }
