@@ -256,12 +256,12 @@ namespace GunGamePlus.Patches
         }
 
         /// <summary>
-        /// Unlike the damage postfix, there is no health check here: every call records the
-        /// attacker and reports a death.
+        /// Unlike the damage postfix, there is no health check here: every explosion that went
+        /// through records the attacker and reports a death. One skipped by the prefix does not.
         /// </summary>
-        public static void ExplodeServerPostfix(PlayerHealth __instance)
+        public static void ExplodeServerPostfix(PlayerHealth __instance, bool __runOriginal)
         {
-            if (!GunGameConfig.Enabled.Value || __instance == null)
+            if (!GunGameConfig.Enabled.Value || __instance == null || !__runOriginal)
                 return;
 
             try

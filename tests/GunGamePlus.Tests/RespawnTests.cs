@@ -83,8 +83,10 @@ namespace GunGamePlus.Tests
             Assert.True(Alive(p[1]));
 
             World.Shoot(p[0], p[1], 50f);
+            World.Health(p[1]).SetKiller(World.Health(p[0]).transform);
             World.Health(p[1]).ExplodeServer();
             Assert.Equal(100f, World.Health(p[1]).sync___get_value_health());
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
 
             World.Shoot(p[0], p[1], 9999f);
             Assert.False(Alive(p[1]));
