@@ -27,6 +27,8 @@ namespace GunGamePlus.Tests
             World.Shoot(first, p[0], 100f);
             Runtime.Run(0.3f);
             World.Shoot(p[1], first, 100f);
+            Runtime.Frame();
+            Assert.False(GameObject.Find("Main Camera").GetComponent<Camera>().enabled);
             Runtime.Run(4f);
             Assert.DoesNotContain("[game] Round", World.Output);
 
