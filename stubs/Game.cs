@@ -573,19 +573,16 @@ public class Taser : MonoBehaviour
         GetComponentInParent<PlayerHealth>().TaserEnemy(enemyHealth, stunTime);
 }
 
-public class ProximityMine : MonoBehaviour
+/// <summary>A placed trap; its root object is the character of the player who placed it.</summary>
+public abstract class Trap : MonoBehaviour
 {
     GameObject _rootObject;
     public GameObject sync___get_value__rootObject() => _rootObject;
     public void sync___set_value__rootObject(GameObject value, bool asServer) => _rootObject = value;
 }
 
-public class Claymore : MonoBehaviour
-{
-    GameObject _rootObject;
-    public GameObject sync___get_value__rootObject() => _rootObject;
-    public void sync___set_value__rootObject(GameObject value, bool asServer) => _rootObject = value;
-}
+public class ProximityMine : Trap { }
+public class Claymore : Trap { }
 
 public class ItemBehaviour : MonoBehaviour
 {
@@ -726,8 +723,7 @@ public class PlayerPickup : NetworkBehaviour
         obj.transform.position = transform.position + transform.rotation * new Vector3(0, 0.5f, 1.5f);
         Rigidbody rb = obj.GetComponent<Rigidbody>();
         if (rb != null) { rb.isKinematic = false; rb.useGravity = true; }
-        obj.GetComponent<ProximityMine>()?.sync___set_value__rootObject(transform.root.gameObject, true);
-        obj.GetComponent<Claymore>()?.sync___set_value__rootObject(transform.root.gameObject, true);
+        obj.GetComponent<Trap>()?.sync___set_value__rootObject(transform.root.gameObject, true);
         HandsReconstruct();
     }
 
@@ -744,7 +740,7 @@ public class PlayerPickup : NetworkBehaviour
     }
 
     GameObject NearestLooseItem() => Object.FindObjectsOfType<ItemBehaviour>()
-        .Where(i => i.transform.parent == null && i.GetComponent<ProximityMine>() == null && i.GetComponent<Claymore>() == null)
+        .Where(i => i.transform.parent == null && i.GetComponent<Trap>() == null)
         .OrderBy(i => Vector3.Distance(i.transform.position, transform.position)).FirstOrDefault()?.gameObject;
 
     /// <summary>The items of the two hands change places.</summary>

@@ -5,13 +5,13 @@ using GunGamePlus.Patches;
 using UnityEngine;
 using Xunit;
 
+using static GunGamePlus.Tests.World;
+
 namespace GunGamePlus.Tests
 {
     /// <summary>Jobs 10 to 15: round flow, stuns, this machine's view, map triggers, debug keys, off switch.</summary>
     public class FlowTests
     {
-        static FirstPersonController Controller(ClientInstance c) => c.GetComponent<PlayerManager>().player;
-
         static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
 
         [Fact]
@@ -88,7 +88,7 @@ namespace GunGamePlus.Tests
             Runtime.Run(9f);
             Assert.Equal(3, Count(World.Output, "Host watchdog triggering delayed respawn for stuck player 0"));
             Runtime.Run(1.5f);
-            Assert.False(Controller(p[0]).GetComponent<PlayerHealth>().sync___get_value_isKilled());
+            Assert.True(Alive(p[0]));
         }
 
         [Fact]
@@ -96,10 +96,10 @@ namespace GunGamePlus.Tests
         {
             World.Start();
             var p = World.Join("A", "B");
-            Controller(p[0]).gameObject.SendMessage("OnTriggerEnter", GameObject.Find("Teleporter").GetComponent<Collider>());
+            World.Enter(p[0], "Teleporter");
             Assert.Equal(GameObject.Find("TeleportTarget").transform.position, Controller(p[0]).transform.position);
 
-            Controller(p[1]).gameObject.SendMessage("OnTriggerEnter", GameObject.Find("KillZone").GetComponent<Collider>());
+            World.Enter(p[1], "KillZone");
             Assert.Equal(1, Settings.Instance.suicides);
             Assert.False(Controller(p[1]));
             Runtime.Run(6f);

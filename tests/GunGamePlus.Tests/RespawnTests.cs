@@ -3,18 +3,14 @@ using GunGamePlus.Core;
 using UnityEngine;
 using Xunit;
 
+using static GunGamePlus.Tests.World;
+
 namespace GunGamePlus.Tests
 {
     /// <summary>Jobs 5 and 6: respawn, and spawn protection.</summary>
     public class RespawnTests
     {
-        static bool Alive(ClientInstance ci)
-        {
-            FirstPersonController fpc = ci.GetComponent<PlayerManager>().player;
-            return fpc && !fpc.GetComponent<PlayerHealth>().sync___get_value_isKilled();
-        }
-
-        static Vector3 Position(ClientInstance ci) => ci.GetComponent<PlayerManager>().player.transform.position;
+        static Vector3 Position(ClientInstance ci) => Controller(ci).transform.position;
 
         [Fact]
         public void The_dead_come_back_after_the_delay_far_from_the_living_facing_away_and_armed()
@@ -41,8 +37,6 @@ namespace GunGamePlus.Tests
             Assert.True(Controller(p[1]).CanMoveNow);
         }
 
-        static FirstPersonController Controller(ClientInstance c) => c.GetComponent<PlayerManager>().player;
-
         [Fact]
         public void A_long_respawn_delay_is_not_postponed_and_a_character_lost_without_a_death_comes_back()
         {
@@ -53,7 +47,7 @@ namespace GunGamePlus.Tests
             Runtime.Run(5.3f);
             Assert.True(Alive(p[1]));
 
-            Controller(p[2]).gameObject.SendMessage("OnTriggerEnter", GameObject.Find("KillZone").GetComponent<Collider>());
+            World.Enter(p[2], "KillZone");
             Assert.False(Controller(p[2]));
             Runtime.Run(6f);
             Assert.True(Alive(p[2]));

@@ -63,8 +63,14 @@ namespace GunGamePlus.Tests
                 if (entry.Key == key) entry.SetSerializedValue(value);
         }
 
-        public static PlayerHealth Health(ClientInstance ci) => ci.GetComponent<PlayerManager>().player.GetComponent<PlayerHealth>();
-        public static PlayerPickup Pickup(ClientInstance ci) => ci.GetComponent<PlayerManager>().player.GetComponent<PlayerPickup>();
+        public static FirstPersonController Controller(ClientInstance ci) => ci.GetComponent<PlayerManager>().player;
+        public static PlayerHealth Health(ClientInstance ci) => Controller(ci).GetComponent<PlayerHealth>();
+        public static PlayerPickup Pickup(ClientInstance ci) => Controller(ci).GetComponent<PlayerPickup>();
+        public static bool Alive(ClientInstance ci) => Controller(ci) && !Health(ci).sync___get_value_isKilled();
+
+        /// <summary>The player's character walks into the named trigger of the map.</summary>
+        public static void Enter(ClientInstance ci, string trigger) =>
+            Controller(ci).gameObject.SendMessage("OnTriggerEnter", GameObject.Find(trigger).GetComponent<Collider>());
         public static string InHand(ClientInstance ci) => Pickup(ci).sync___get_value_objInHand()?.name;
     }
 }
