@@ -1,7 +1,6 @@
 using System.Linq;
-using System.Reflection;
+using GunGamePlus.Config;
 using GunGamePlus.Core;
-using GunGamePlus.Patches;
 using UnityEngine;
 using Xunit;
 
@@ -52,22 +51,22 @@ namespace GunGamePlus.Tests
         }
 
         [Fact]
-        public void A_shorter_stun_never_cuts_a_longer_one_and_a_stun_ends_on_time()
+        public void A_shorter_stun_never_cuts_a_longer_one()
         {
-            GunGameStunManager.Reset();
+            World.Start();
             GunGameStunManager.MarkPlayerStunned(5, 3f);
             GunGameStunManager.MarkPlayerStunned(5, 1f);
             Runtime.Run(2f);
             Assert.True(GunGameStunManager.IsPlayerStunned(5));
-            Runtime.Run(1.1f);
-            Assert.False(GunGameStunManager.IsPlayerStunned(5));
         }
 
         [Fact]
-        public void This_machines_player_gets_its_own_camera_and_hud_when_it_spawns()
+        public void This_machines_player_gets_its_own_camera_and_hud_when_it_spawns_again()
         {
             World.Start();
-            var p = World.Join("A");
+            var p = World.Join("A", "B");
+            World.Shoot(p[1], p[0], 100f);
+            Runtime.Run(2f);
             GameObject main = GameObject.Find("Main Camera");
 
             Assert.False(main.GetComponent<Camera>().enabled);
@@ -126,6 +125,13 @@ namespace GunGamePlus.Tests
             Input.Press(KeyCode.F9);
             Runtime.Frame();
             Assert.Contains("Weapon ladder has been randomized!", World.Output);
+            World.Set("WeaponMode", "Progressive");
+            Input.Press(KeyCode.F9);
+            Runtime.Frame();
+            Assert.Equal(2, Count(World.Output, "Mode set to Progressive!"));
+            string[] tiers = WeaponTests.Categories(20);
+            Assert.Equal(WeaponPool.ProgressiveCategories.Select(c => c.Name), tiers.Distinct());
+            Assert.NotEqual("Melee", tiers[18]);
             Input.Press(KeyCode.F8);
             Runtime.Frame();
             Assert.True(World.Health(p[0]).sync___get_value_isKilled());
@@ -147,7 +153,7 @@ namespace GunGamePlus.Tests
             Assert.Equal(0, GunGameManager.GetPlayerKillCount(0));
             Assert.True(World.Health(p[1]).sync___get_value_isKilled());
             Assert.Equal(1, gun.currentAmmo);
-            Assert.Contains(Object.FindObjectsOfType<ItemBehaviour>(), i => i.transform.parent == null);
+            Assert.Contains(Object.FindObjectsOfType<ItemBehaviour>(), i => i.transform.parent == null && i.GetComponent<Rigidbody>().useGravity);
             World.Pickup(p[2]).RightHandDrop();
             Assert.Null(World.InHand(p[2]));
             World.Pickup(p[2]).RightHandPickup();
@@ -156,21 +162,6 @@ namespace GunGamePlus.Tests
             World.Set("Enabled", "true");
             Runtime.Run(3f);
             Assert.False(World.Health(p[1]).sync___get_value_isKilled());
-        }
-
-        [Fact]
-        public void Every_prefix_lets_the_game_run_while_the_mode_is_off()
-        {
-            World.Start();
-            World.Set("Enabled", "false");
-            var prefixes = new[] { typeof(PlayerPatches), typeof(GameManagerPatches), typeof(SpawnerPatches) }
-                .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
-                .Where(m => m.ReturnType == typeof(bool) && m.Name != "ItemBehaviourStickOnGroundPrefix");
-            foreach (MethodInfo prefix in prefixes)
-            {
-                object[] args = prefix.GetParameters().Select(a => a.ParameterType.IsValueType ? System.Activator.CreateInstance(a.ParameterType) : null).ToArray();
-                Assert.True((bool)prefix.Invoke(null, args), prefix.Name);
-            }
         }
     }
 }

@@ -25,26 +25,29 @@ namespace GunGamePlus.Tests
         }
 
         [Fact]
-        public void The_killer_is_found_from_the_killer_field_then_a_recent_hit_then_the_only_other_player()
+        public void A_hit_in_the_last_15_s_credits_the_hitter_and_else_with_two_players_the_other_one()
         {
             World.Start();
             var p = World.Join("A", "B", "C");
-            PlayerHealth c = World.Health(p[2]);
+            World.Shoot(p[0], p[2], 50f);
+            Runtime.Run(10f);
+            World.Explode(p[2], p[2]);
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
 
-            c.SetKiller(World.Health(p[1]).transform);
-            GunGameManager.RecordAttacker(p[2].PlayerId, p[0].PlayerId);
-            Assert.Equal(p[1].PlayerId, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
+            Runtime.Run(2f);
+            World.Explode(p[1], p[2]);
+            Runtime.Run(2f);
+            World.Explode(p[2], p[2]);
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[1].PlayerId));
 
-            c.killer = null;
-            Assert.Equal(p[0].PlayerId, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
-
+            World.Shoot(p[0], p[1], 50f);
             Runtime.Run(15.2f);
-            Assert.Equal(-1, GunGameManager.FindKillerPlayerId(p[2].PlayerId));
+            World.Explode(p[1], p[1]);
+            Assert.Contains("B killed themselves", World.Output);
 
             World.Start();
             var two = World.Join("A", "B");
-            World.Health(two[0]).SetKiller(World.Health(two[0]).transform);
-            World.Health(two[0]).ExplodeServer();
+            World.Explode(two[0], two[0]);
             Assert.Equal(1, GunGameManager.GetPlayerKillCount(two[1].PlayerId));
         }
 
@@ -108,15 +111,14 @@ namespace GunGamePlus.Tests
         {
             World.Start();
             var p = World.Join("A", "B", "C");
-            World.Health(p[0]).SetKiller(World.Health(p[0]).transform);
-            World.Health(p[0]).ExplodeServer();
+            World.Explode(p[0], p[0]);
             Assert.Contains("A killed themselves", World.Output);
 
             World.Set("SuicidePenalty", "Demote");
             GunGameManager.SimulateLocalKill(p[1].PlayerId);
             GunGameManager.SimulateLocalKill(p[1].PlayerId);
-            World.Health(p[1]).ExplodeServer();
-            World.Health(p[2]).ExplodeServer();
+            World.Explode(p[1], p[1]);
+            World.Explode(p[2], p[2]);
 
             Assert.Contains("B demoted to: Pistols (Revolver) [2/20]", World.Output);
             Assert.Equal(1, GunGameManager.GetCurrentTierIndex(p[1].PlayerId));

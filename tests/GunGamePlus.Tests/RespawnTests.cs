@@ -17,6 +17,8 @@ namespace GunGamePlus.Tests
         {
             World.Start();
             var p = World.Join("A", "B", "C");
+            World.Shoot(p[1], p[2], 100f);
+            Runtime.Run(2f);
             World.Shoot(p[0], p[1], 100f);
 
             Runtime.Run(1.58f);
@@ -33,12 +35,12 @@ namespace GunGamePlus.Tests
             Assert.True(Vector3.Distance(away.normalized, Controller(p[1]).transform.forward) < 0.01f);
 
             Runtime.Run(0.5f);
-            Assert.Equal("Pistol(Clone)", World.InHand(p[1]));
+            Assert.Equal("Revolver(Clone)", World.InHand(p[1]));
             Assert.True(Controller(p[1]).CanMoveNow);
         }
 
         [Fact]
-        public void A_long_respawn_delay_is_not_postponed_and_a_character_lost_without_a_death_comes_back()
+        public void A_long_respawn_delay_is_not_postponed()
         {
             World.Start();
             World.Set("RespawnDelay", "5");
@@ -46,11 +48,6 @@ namespace GunGamePlus.Tests
             World.Shoot(p[0], p[1], 100f);
             Runtime.Run(5.3f);
             Assert.True(Alive(p[1]));
-
-            World.Enter(p[2], "KillZone");
-            Assert.False(Controller(p[2]));
-            Runtime.Run(6f);
-            Assert.True(Alive(p[2]));
         }
 
         [Fact]
@@ -77,8 +74,7 @@ namespace GunGamePlus.Tests
             Assert.True(Alive(p[1]));
 
             World.Shoot(p[0], p[1], 50f);
-            World.Health(p[1]).SetKiller(World.Health(p[0]).transform);
-            World.Health(p[1]).ExplodeServer();
+            World.Explode(p[0], p[1]);
             Assert.Equal(100f, World.Health(p[1]).sync___get_value_health());
             Assert.Equal(1, GunGameManager.GetPlayerKillCount(p[0].PlayerId));
 

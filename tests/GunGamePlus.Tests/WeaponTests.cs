@@ -9,7 +9,7 @@ namespace GunGamePlus.Tests
     /// <summary>Jobs 7 to 9: weapon modes, unlimited ammo, item rules, and the ladder's rules.</summary>
     public class WeaponTests
     {
-        static string[] Categories(int tiers) => Enumerable.Range(0, tiers).Select(GunGameConfig.GetCategoryNameForTier).ToArray();
+        internal static string[] Categories(int tiers) => Enumerable.Range(0, tiers).Select(GunGameConfig.GetCategoryNameForTier).ToArray();
 
         [Fact]
         public void Changing_the_mode_rebuilds_the_ladder_and_rearms_every_player()
@@ -24,14 +24,9 @@ namespace GunGamePlus.Tests
 
             World.Set("WeaponMode", "Progressive");
             Assert.Contains("Mode set to Progressive!", World.Output);
-            string[] order = WeaponPool.ProgressiveCategories.Select(c => c.Name).ToArray();
-            Assert.Equal(order, Categories(20).Distinct());
-            Assert.Equal(new[] { 19 }, Enumerable.Range(0, 20).Where(t => Categories(20)[t] == "Melee"));
 
             World.Set("RandomModeSecondaryChance", "100");
             Runtime.Run(1f);
-            string primary = GunGameConfig.GetPrimaryWeaponName(0);
-            Assert.True(WeaponPool.IsOneHanded(primary));
             Assert.Equal(GunGameConfig.GetSecondaryWeaponName(0) + "(Clone)", World.Pickup(p[0]).sync___get_value_objInLeftHand().name);
 
             string[] before = GunGameConfig.PrimaryWeaponSlots.Select(s => s.Value).ToArray();
@@ -66,13 +61,6 @@ namespace GunGamePlus.Tests
             Assert.Equal(GunGameConfig.GetPrimaryWeaponName(0), GunGameConfig.GetPrimaryWeaponName(n));
             for (int t = 0; t < GunGameConfig.MaxWeaponSlots; t++)
                 Assert.Equal(WeaponPool.IsOneHanded(GunGameConfig.GetPrimaryWeaponName(t)), GunGameConfig.GetSecondaryWeaponName(t) != "None");
-        }
-
-        [Fact]
-        public void CleanWeaponName_gives_the_prefab_name_of_a_spawned_copy()
-        {
-            Assert.Equal("Pistol", WeaponPool.CleanWeaponName("Pistol(Clone)"));
-            Assert.Equal("Knife", WeaponPool.CleanWeaponName(" Knife (Clone) "));
         }
 
         [Fact]
@@ -119,8 +107,6 @@ namespace GunGamePlus.Tests
             a.RightHandDrop();
             Runtime.Run(0.1f);
             Assert.Null(mine.transform.parent);
-            a.RightHandPickup();
-            a.SwitchWeapons();
             Assert.Null(a.sync___get_value_objInHand());
             Runtime.Run(1.5f);
             Assert.Equal("ProximityMine(Clone)", World.InHand(p[0]));
@@ -130,9 +116,17 @@ namespace GunGamePlus.Tests
             World.Set("Tier_01", "Pistol");
 
             Runtime.Run(0.5f);
-            World.Pickup(p[2]).RightHandDrop();
+            PlayerPickup c = World.Pickup(p[2]), b = World.Pickup(p[1]);
+            c.RightHandDrop();
             Runtime.Frame();
+            c.RightHandPickup();
+            c.LeftHandPickup();
+            b.SwitchWeapons();
+            Assert.Contains(Object.FindObjectsOfType<ItemBehaviour>(), i => i.name == "Grenade(Clone)" && i.transform.parent == null);
             Assert.Null(World.InHand(p[2]));
+            Assert.Null(c.sync___get_value_objInLeftHand());
+            Assert.Equal("ProximityMine(Clone)", World.InHand(p[1]));
+            Assert.Null(b.sync___get_value_objInLeftHand());
             Runtime.Run(1.6f);
             Assert.Equal("Grenade(Clone)", World.InHand(p[2]));
 

@@ -68,6 +68,13 @@ namespace GunGamePlus.Tests
         public static PlayerPickup Pickup(ClientInstance ci) => Controller(ci).GetComponent<PlayerPickup>();
         public static bool Alive(ClientInstance ci) => Controller(ci) && !Health(ci).sync___get_value_isKilled();
 
+        /// <summary>B is caught in A's explosion.</summary>
+        public static void Explode(ClientInstance a, ClientInstance b)
+        {
+            Health(b).SetKiller(Controller(a).transform);
+            Health(b).ExplodeServer();
+        }
+
         /// <summary>The player's character walks into the named trigger of the map.</summary>
         public static void Enter(ClientInstance ci, string trigger) =>
             Controller(ci).gameObject.SendMessage("OnTriggerEnter", GameObject.Find(trigger).GetComponent<Collider>());
