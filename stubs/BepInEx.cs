@@ -35,10 +35,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public enum DependencyFlags { SoftDependency = 2 }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 }
 
@@ -68,12 +66,8 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, object acceptableValues)
-        {
-            Description = description;
+        public ConfigDescription(string description, object acceptableValues) =>
             AcceptableValues = acceptableValues as AcceptableValueBase;
-        }
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

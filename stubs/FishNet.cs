@@ -75,7 +75,7 @@ namespace FishNet.Managing.Server
 
 namespace FishNet.Object
 {
-    public enum DespawnType { Destroy, Pool }
+    public enum DespawnType { Destroy }
 
     public class NetworkObject : MonoBehaviour
     {

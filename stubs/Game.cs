@@ -21,12 +21,9 @@ public class SpawnPoint : MonoBehaviour { }
 public class Grip : MonoBehaviour { }
 public class AimStrafePivot : MonoBehaviour { }
 
-/// <summary>A zone that hurts what stands in it while it is armed.</summary>
 public class DamageZone : MonoBehaviour
 {
-    public bool armed;
-    void OnEnable() => armed = true;
-    void OnDisable() => armed = false;
+    void OnEnable() { }
 }
 
 public class Teleporter : MonoBehaviour
@@ -76,18 +73,16 @@ public class ScoreManager : MonoBehaviour
 {
     public static ScoreManager Instance;
     public readonly Dictionary<int, int> roundScores = new Dictionary<int, int>();
-    readonly Dictionary<int, int> teams = new Dictionary<int, int>();
     void Awake() => Instance = this;
 
-    /// <summary>Every player is a team of their own, numbered in the order they are first asked for.</summary>
-    public int GetTeamId(int playerId)
-    {
-        if (!teams.TryGetValue(playerId, out int team)) teams[playerId] = team = teams.Count;
-        return team;
-    }
+    /// <summary>Every player is a team of their own, numbered by the player's id.</summary>
+    public int GetTeamId(int playerId) => playerId;
 
-    public void AddRoundScore(int teamId, int score) =>
+    public void AddRoundScore(int teamId, int score)
+    {
         roundScores[teamId] = (roundScores.TryGetValue(teamId, out int s) ? s : 0) + score;
+        Console.WriteLine($"[game] Team {teamId} has {roundScores[teamId]} round(s)");
+    }
 }
 
 public class RoundManager : MonoBehaviour

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine), which cannot be had here: the objects, maths,
 // time, input and physics that the plug-in and the game stand-in call, and a frame loop
 // (Runtime.Run) that calls the message methods by name, as Unity does, so Harmony patches run.
+// It also stands in for Unity's Animation Rigging package: the arm rig (RigBuilder).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -175,7 +176,7 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public override string name { get => go.name; set => go.name = value; }
+        public override string name => go.name;
         public bool CompareTag(string tag) => go.CompareTag(tag);
         public T GetComponent<T>() => go.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);

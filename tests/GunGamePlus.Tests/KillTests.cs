@@ -88,16 +88,17 @@ namespace GunGamePlus.Tests
             World.Set("KillsToWin", "2");
             var p = World.Join("A", "B", "C");
 
-            World.Shoot(p[0], p[1], 100f);
+            World.Shoot(p[1], p[0], 100f);
             Runtime.Run(0.5f);
-            World.Shoot(p[0], p[2], 100f);
+            World.Shoot(p[1], p[2], 100f);
             Runtime.Run(1f);
-            Assert.Contains("A killed C with Revolver — WINS THE MATCH!", World.Output);
-            Assert.Equal("Revolver(Clone)", World.InHand(p[0]));
+            Assert.Contains("B killed C with Revolver — WINS THE MATCH!", World.Output);
+            Assert.Equal("Revolver(Clone)", World.InHand(p[1]));
 
             Runtime.Run(6f);
-            Assert.Contains("[game] Round won by team 0", World.Output);
-            Assert.Contains("[game] Round ended, won by team 0", World.Output);
+            Assert.Contains("[game] Team 1 has 1 round(s)", World.Output);
+            Assert.Contains("[game] Round won by team 1", World.Output);
+            Assert.Contains("[game] Round ended, won by team 1", World.Output);
             Assert.Contains("[game] Scene loaded: Map2", World.Output);
             foreach (var player in p)
             {
