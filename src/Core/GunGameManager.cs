@@ -334,6 +334,9 @@ namespace GunGamePlus.Core
         /// </summary>
         public static int FindKillerPlayerId(int victimId)
         {
+            // Set when the game names a killer that no player id can be found for.
+            bool unplacedKiller = false;
+
             // 1. Primary source: PlayerHealth.killer set by the game for this victim.
             try
             {
@@ -342,6 +345,7 @@ namespace GunGamePlus.Core
                 {
                     int kid = GetPlayerIdFromObject(ph.killer.gameObject);
                     if (kid >= 0 && kid != victimId) return kid;
+                    unplacedKiller |= kid < 0;
                 }
             }
             catch { }
@@ -357,6 +361,7 @@ namespace GunGamePlus.Core
                     {
                         int kid = GetPlayerIdFromObject(ph2.killer.gameObject);
                         if (kid >= 0 && kid != victimId) return kid;
+                        unplacedKiller |= kid < 0;
                     }
                 }
             }
@@ -370,8 +375,10 @@ namespace GunGamePlus.Core
                 return att.killerId;
             }
 
-            // 4. 2-player shortcut: if there are only two players, the killer must be the other one.
-            if (ClientInstance.playerInstances.Count == 2)
+            // 4. 2-player shortcut: if the game named a killer that is no player's, and there are
+            // only two players, the killer must be the other one. A death by the victim's own hand
+            // or with no killer named stays a self-kill.
+            if (unplacedKiller && ClientInstance.playerInstances.Count == 2)
             {
                 foreach (var kvp in ClientInstance.playerInstances)
                 {

@@ -25,7 +25,7 @@ namespace GunGamePlus.Tests
         }
 
         [Fact]
-        public void A_hit_in_the_last_15_s_credits_the_hitter_and_else_with_two_players_the_other_one()
+        public void A_hit_in_the_last_15_s_credits_the_hitter_and_else_with_two_players_an_unplaced_killer_is_the_other_one()
         {
             World.Start();
             var p = World.Join("A", "B", "C");
@@ -48,7 +48,11 @@ namespace GunGamePlus.Tests
             World.Start();
             var two = World.Join("A", "B");
             World.Explode(two[0], two[0]);
-            Assert.Equal(1, GunGameManager.GetPlayerKillCount(two[1].PlayerId));
+            Assert.Equal(0, GunGameManager.GetPlayerKillCount(two[1].PlayerId));
+            Assert.Contains("A killed themselves", World.Output);
+            World.Health(two[1]).SetKiller(new GameObject("Barrel").transform);
+            World.Health(two[1]).ExplodeServer();
+            Assert.Equal(1, GunGameManager.GetPlayerKillCount(two[0].PlayerId));
         }
 
         [Fact]
