@@ -110,7 +110,9 @@ namespace GunGamePlus.Core
         {
             SceneLoadedTime = Time.unscaledTime;
             RespawnsInProgress.Clear();
-            RespawnSequence.Clear();
+            // The counters move on instead of restarting, so a respawn still waiting from the old
+            // map exits instead of spawning a character in the new one.
+            foreach (int id in new List<int>(RespawnSequence.Keys)) RespawnSequence[id]++;
             InvulnerabilityUntil.Clear();
             InitialSpawnDone.Clear();
             GunGameStunManager.Reset();
@@ -668,9 +670,10 @@ namespace GunGamePlus.Core
         {
             yield return new WaitForSeconds(delay);
             // Every early exit removes the in-progress entry, so the periodic check can reschedule
-            // at once instead of waiting out the 3s window.
+            // at once instead of waiting out the 3s window. A superseded one leaves it: it belongs to
+            // the newer respawn.
             if (GunGameManager.IsMatchOver) { RespawnsInProgress.Remove(playerId); yield break; }
-            if (RespawnSequence.TryGetValue(playerId, out int cur) && cur != seq) { RespawnsInProgress.Remove(playerId); yield break; }
+            if (RespawnSequence.TryGetValue(playerId, out int cur) && cur != seq) yield break;
 
             var nm = InstanceFinder.NetworkManager;
             if (nm == null || !nm.IsServer) { RespawnsInProgress.Remove(playerId); yield break; }
