@@ -14,7 +14,8 @@ namespace GunGamePlus.Core
     public static class GunGameWeaponManager
     {
         /// <summary>
-        /// All four maps are keyed by player id and are cleared per player or together.
+        /// All four maps are keyed by player id and are cleared per player or together, except
+        /// GiveSequence, whose counts move on so that a give in flight never sees its number again.
         /// </summary>
         private static readonly Dictionary<int, int> PendingWeaponTier = new Dictionary<int, int>();
         /// <summary>
@@ -75,7 +76,7 @@ namespace GunGamePlus.Core
         public static void ClearAll()
         {
             PendingWeaponTier.Clear();
-            GiveSequence.Clear();
+            foreach (int id in new List<int>(GiveSequence.Keys)) GiveSequence[id]++;
             GivingInProgress.Clear();
             DropProtectionUntil.Clear();
         }
@@ -83,7 +84,7 @@ namespace GunGamePlus.Core
         public static void ClearForPlayer(int playerId)
         {
             PendingWeaponTier.Remove(playerId);
-            GiveSequence.Remove(playerId);
+            if (GiveSequence.ContainsKey(playerId)) GiveSequence[playerId]++;
             GivingInProgress.Remove(playerId);
             DropProtectionUntil.Remove(playerId);
         }
@@ -373,7 +374,8 @@ namespace GunGamePlus.Core
             var nm = InstanceFinder.NetworkManager;
             if (nm == null || !nm.IsServer) yield break;
 
-            // Removed in the finally block on every exit, including early yield breaks.
+            // Removed in the finally block on every exit, including early yield breaks, unless a
+            // newer give has taken over and holds it.
             GivingInProgress[playerId] = Time.unscaledTime;
 
             try
@@ -468,7 +470,8 @@ namespace GunGamePlus.Core
             }
             finally
             {
-                GivingInProgress.Remove(playerId);
+                if (!GiveSequence.TryGetValue(playerId, out int last) || last == seq)
+                    GivingInProgress.Remove(playerId);
             }
         }
     }
