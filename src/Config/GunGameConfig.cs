@@ -111,9 +111,9 @@ namespace GunGamePlus.Config
                 PrimaryWeaponSlots[i] = config.Bind("2. Weapon Ladder (Primary)", $"Tier_{tierNum:D2}", defaultWeapon,
                     new ConfigDescription($"Primary weapon assigned for Tier {tierNum}.", primaryAcceptableList));
 
-                // Cached from the default weapon, not the bound value. GetCategoryNameForTier
-                // returns this cached name before it looks at the slot.
-                TierCategoryNames[i] = WeaponPool.GetCategoryNameForWeapon(defaultWeapon);
+                // Cached from the bound value. GetCategoryNameForTier returns this cached name
+                // before it looks at the slot.
+                TierCategoryNames[i] = WeaponPool.GetCategoryNameForWeapon(PrimaryWeaponSlots[i].Value);
             }
 
             for (int i = 0; i < MaxWeaponSlots; i++)
