@@ -470,7 +470,7 @@ namespace GunGamePlus.Core
             }
             finally
             {
-                if (!GiveSequence.TryGetValue(playerId, out int last) || last == seq)
+                if (GiveSequence.TryGetValue(playerId, out int last) && last == seq)
                     GivingInProgress.Remove(playerId);
             }
         }
