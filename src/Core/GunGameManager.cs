@@ -79,9 +79,9 @@ namespace GunGamePlus.Core
             if (IsMatchOver || HasAnnouncedRoundOne) return;
             HasAnnouncedRoundOne = true;
 
-            int W = GunGameConfig.KillsToWin.Value;
+            int killsToWin = GunGameConfig.KillsToWin.Value;
             string catName = GunGameConfig.GetCategoryNameForTier(0);
-            string hex = GunGameConfig.GetTierColorHex(0, W);
+            string hex = GunGameConfig.GetTierColorHex(0, killsToWin);
             string primaryWeapon = GunGameConfig.GetPrimaryWeaponName(0);
 
             BroadcastChatMessage("<b><color=#FFD700>[Gun Game]</color></b> - <b><color=" + hex + ">" + catName + "</color></b> (<b><color=white>" + primaryWeapon + "</color></b>)");
@@ -163,7 +163,7 @@ namespace GunGamePlus.Core
                 LastDeathHandledTime[victimId] = now;
 
                 int killerId = FindKillerPlayerId(victimId);
-                int W = GunGameConfig.KillsToWin.Value;
+                int killsToWin = GunGameConfig.KillsToWin.Value;
 
                 if (killerId >= 0 && killerId != victimId)
                 {
@@ -184,17 +184,17 @@ namespace GunGamePlus.Core
                     string primaryWeapon = GunGameConfig.GetPrimaryWeaponName(killsBefore);
 
                     // Index after the kill, shown 1-based: 2 kills before gives 3 after, index 3,
-                    // shown as "4/W" unless capped.
+                    // shown as "4/killsToWin" unless capped.
                     int nextTier = GetCurrentTierIndex(killerId);
                     int nextTierNumber = nextTier + 1;
                     string nextCatName = GunGameConfig.GetCategoryNameForTier(nextTier);
-                    string nextHex = GunGameConfig.GetTierColorHex(nextTier, W);
+                    string nextHex = GunGameConfig.GetTierColorHex(nextTier, killsToWin);
                     string nextPrimaryWeapon = GunGameConfig.GetPrimaryWeaponName(nextTier);
 
-                    GunGamePlugin.LogSource?.LogInfo($"[GunGamePlus] Kill: {killerName} killed {victimName} with {primaryWeapon} ({killsAfter}/{W}) - Reached: {nextCatName} ({nextPrimaryWeapon}) [{nextTierNumber}/{W}]");
+                    GunGamePlugin.LogSource?.LogInfo($"[GunGamePlus] Kill: {killerName} killed {victimName} with {primaryWeapon} ({killsAfter}/{killsToWin}) - Reached: {nextCatName} ({nextPrimaryWeapon}) [{nextTierNumber}/{killsToWin}]");
 
                     // The winning kill hands out no new weapon; the win sequence takes over.
-                    if (killsAfter >= W)
+                    if (killsAfter >= killsToWin)
                     {
                         BroadcastChatMessage($"<b><color=#FFD700>[Gun Game]</color></b> <b>{killerName}</b> <color=#FF4444>killed</color> <b>{victimName}</b> with <b><color=white>{primaryWeapon}</color></b> — <b><color=#00FF66>WINS THE MATCH!</color></b>");
                         IsMatchOver = true;
@@ -202,13 +202,13 @@ namespace GunGamePlus.Core
                         // The plugin instance is preferred as coroutine host, with GameManager as
                         // the fallback. With neither, the match is flagged over but no round end
                         // happens.
-                        MonoBehaviour startObj = (MonoBehaviour)((object)GunGamePlugin.Instance ?? GameManager.Instance);
+                        MonoBehaviour startObj = GunGamePlugin.Instance ?? (MonoBehaviour)GameManager.Instance;
                         if (startObj != null)
                             startObj.StartCoroutine(WinSequence(killerId));
                     }
                     else
                     {
-                        BroadcastChatMessage($"<b><color=#FFD700>[Gun Game]</color></b> <b>{killerName}</b> has reached: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{W}]</color>");
+                        BroadcastChatMessage($"<b><color=#FFD700>[Gun Game]</color></b> <b>{killerName}</b> has reached: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{killsToWin}]</color>");
                         GunGameWeaponManager.GiveWeaponTierToPlayer(killerId, nextTier);
                     }
                 }
@@ -227,10 +227,10 @@ namespace GunGamePlus.Core
                         int nextTier = GetCurrentTierIndex(victimId);
                         int nextTierNumber = nextTier + 1;
                         string nextCatName = GunGameConfig.GetCategoryNameForTier(nextTier);
-                        string nextHex = GunGameConfig.GetTierColorHex(nextTier, W);
+                        string nextHex = GunGameConfig.GetTierColorHex(nextTier, killsToWin);
                         string nextPrimaryWeapon = GunGameConfig.GetPrimaryWeaponName(nextTier);
 
-                        BroadcastChatMessage($"<b><color=#FFD700>[Gun Game]</color></b> <b>{victimName}</b> demoted to: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{W}]</color>");
+                        BroadcastChatMessage($"<b><color=#FFD700>[Gun Game]</color></b> <b>{victimName}</b> demoted to: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{killsToWin}]</color>");
                     }
                     else
                     {
@@ -242,24 +242,24 @@ namespace GunGamePlus.Core
 
         /// <summary>
         /// Test helper with no server check. It uses the same numbering as a real kill, and the
-        /// chat shows curTier + 1.
+        /// chat shows nextTier + 1.
         /// </summary>
         public static void SimulateLocalKill(int playerId)
         {
             if (playerId < 0 || IsMatchOver) return;
-            int W = GunGameConfig.KillsToWin.Value;
+            int killsToWin = GunGameConfig.KillsToWin.Value;
             int killsBefore = GetPlayerKillCount(playerId);
             int killsAfter = killsBefore + 1;
             PlayerKills[playerId] = killsAfter;
 
             string playerName = GetPlayerName(playerId);
-            int curTier = GetCurrentTierIndex(playerId);
-            int nextTier = curTier + 1;
-            string nextCatName = GunGameConfig.GetCategoryNameForTier(curTier);
-            string nextHex = GunGameConfig.GetTierColorHex(curTier, W);
-            string nextPrimaryWeapon = GunGameConfig.GetPrimaryWeaponName(curTier);
+            int nextTier = GetCurrentTierIndex(playerId);
+            int nextTierNumber = nextTier + 1;
+            string nextCatName = GunGameConfig.GetCategoryNameForTier(nextTier);
+            string nextHex = GunGameConfig.GetTierColorHex(nextTier, killsToWin);
+            string nextPrimaryWeapon = GunGameConfig.GetPrimaryWeaponName(nextTier);
 
-            if (killsAfter >= W)
+            if (killsAfter >= killsToWin)
             {
                 BroadcastChatMessage($"<b><color=#FFD700>[Gun Game (Test)]</color></b> <b>{playerName}</b> — <b><color=#00FF66>WINS THE MATCH!</color></b>");
                 IsMatchOver = true;
@@ -269,15 +269,15 @@ namespace GunGamePlus.Core
             }
             else
             {
-                BroadcastChatMessage($"<b><color=#FFD700>[Gun Game (Test)]</color></b> <b>{playerName}</b> has reached: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTier}/{W}]</color>");
-                GunGameWeaponManager.GiveWeaponTierToPlayer(playerId, curTier);
+                BroadcastChatMessage($"<b><color=#FFD700>[Gun Game (Test)]</color></b> <b>{playerName}</b> has reached: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{killsToWin}]</color>");
+                GunGameWeaponManager.GiveWeaponTierToPlayer(playerId, nextTier);
             }
         }
 
         public static void SimulateLocalDemote(int playerId)
         {
             if (playerId < 0 || IsMatchOver) return;
-            int W = GunGameConfig.KillsToWin.Value;
+            int killsToWin = GunGameConfig.KillsToWin.Value;
             int currentKills = GetPlayerKillCount(playerId);
             int newKills = Mathf.Max(0, currentKills - 1);
             PlayerKills[playerId] = newKills;
@@ -286,10 +286,10 @@ namespace GunGamePlus.Core
             int nextTier = GetCurrentTierIndex(playerId);
             int nextTierNumber = nextTier + 1;
             string nextCatName = GunGameConfig.GetCategoryNameForTier(nextTier);
-            string nextHex = GunGameConfig.GetTierColorHex(nextTier, W);
+            string nextHex = GunGameConfig.GetTierColorHex(nextTier, killsToWin);
             string nextPrimaryWeapon = GunGameConfig.GetPrimaryWeaponName(nextTier);
 
-            BroadcastChatMessage($"<b><color=#FFD700>[Gun Game (Test)]</color></b> <b>{playerName}</b> demoted to: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{W}]</color>");
+            BroadcastChatMessage($"<b><color=#FFD700>[Gun Game (Test)]</color></b> <b>{playerName}</b> demoted to: <b><color={nextHex}>{nextCatName}</color></b> (<b><color=white>{nextPrimaryWeapon}</color></b>) <color=#00FFFF>[{nextTierNumber}/{killsToWin}]</color>");
             GunGameWeaponManager.GiveWeaponTierToPlayer(playerId, nextTier);
         }
 
