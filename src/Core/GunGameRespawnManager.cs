@@ -266,8 +266,8 @@ namespace GunGamePlus.Core
 
                     // Players not yet spawned in this scene are left alone for the
                     // first 10s after the scene was loaded.
-                    bool nineSecondCooldown = !InitialSpawnDone.Contains(playerId) && (Time.unscaledTime - SceneLoadedTime < 10f);
-                    if (nineSecondCooldown)
+                    bool awaitingInitialSpawn = !InitialSpawnDone.Contains(playerId) && (Time.unscaledTime - SceneLoadedTime < 10f);
+                    if (awaitingInitialSpawn)
                         continue;
 
                     PlayerManager pm = ci.GetComponent<PlayerManager>();
@@ -745,8 +745,7 @@ namespace GunGamePlus.Core
             // Pick a safe, grounded spawn far from alive enemies and facing away
             // from the cluster. This runs on the server so character spawn +
             // Raycast physics + alive-player lookup are all authoritative.
-            var (coords, rot) = GetDistinctSpawnPoint(targetPm, playerId);
-            Vector3 spawnPos = coords;
+            var (spawnPos, rot) = GetDistinctSpawnPoint(targetPm, playerId);
 
             int suitIdx = CosmeticsManager.Instance != null ? CosmeticsManager.Instance.currentsuitIndex : 0;
             int cigIdx = CosmeticsManager.Instance != null ? CosmeticsManager.Instance.currentcigIndex : 0;
