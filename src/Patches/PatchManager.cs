@@ -195,11 +195,11 @@ namespace GunGamePlus.Patches
             }
 
             // This prefix runs before the controller handles trigger contact.
-            MethodInfo? markController = typeof(FirstPersonController).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (markController != null)
+            MethodInfo? fpcOnTriggerEnter = typeof(FirstPersonController).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (fpcOnTriggerEnter != null)
             {
                 MethodInfo? prefix = typeof(PlayerPatches).GetMethod("FirstPersonControllerOnTriggerEnterPrefix", BindingFlags.Static | BindingFlags.Public);
-                harmony.Patch(markController, prefix: new HarmonyMethod(prefix));
+                harmony.Patch(fpcOnTriggerEnter, prefix: new HarmonyMethod(prefix));
             }
 
             MethodInfo? fpcUpdate = typeof(FirstPersonController).GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -312,11 +312,11 @@ namespace GunGamePlus.Patches
             // The signature (PlayerHealth, float) selects one TaserEnemy overload on PlayerHealth.
             // This hook is separate from the Taser.TaserEnemy hook further down, so both stun
             // paths are intercepted.
-            MethodInfo? taserEnemyPrefix = typeof(PlayerHealth).GetMethod("TaserEnemy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(PlayerHealth), typeof(float) }, null);
-            if (taserEnemyPrefix != null)
+            MethodInfo? healthTaserEnemy = typeof(PlayerHealth).GetMethod("TaserEnemy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(PlayerHealth), typeof(float) }, null);
+            if (healthTaserEnemy != null)
             {
                 MethodInfo? prefix = typeof(PlayerPatches).GetMethod("PlayerHealthTaserEnemyPrefix", BindingFlags.Static | BindingFlags.Public);
-                harmony.Patch(taserEnemyPrefix, prefix: new HarmonyMethod(prefix));
+                harmony.Patch(healthTaserEnemy, prefix: new HarmonyMethod(prefix));
                 GunGamePlugin.LogSource?.LogInfo($"[GunGamePlus] Patched PlayerHealth.TaserEnemy hook");
             }
 
