@@ -190,10 +190,10 @@ namespace GunGamePlus.Core
             var weapon = go.GetComponent<Weapon>();
             if (weapon != null)
             {
-                string cleanName = GunGamePlus.Config.WeaponPool.CleanWeaponName(go.name);
+                string cleanName = WeaponPool.CleanWeaponName(go.name);
                 // Throwables and placeables always get exactly one charge, even with unlimited
                 // ammo on.
-                if (GunGamePlus.Config.WeaponPool.IsThrowable(cleanName) || GunGamePlus.Config.WeaponPool.IsPlaceable(cleanName))
+                if (WeaponPool.IsThrowable(cleanName) || WeaponPool.IsPlaceable(cleanName))
                 {
                     weapon.needsAmmo = true;
                     weapon.currentAmmo = 1;

@@ -236,7 +236,7 @@ namespace GunGamePlus.Patches
                         // A MonoBehaviour is needed to host the coroutine: GameManager first, then
                         // the plugin. With neither, hand state isn't cleared and nothing is
                         // despawned or refilled.
-                        UnityEngine.MonoBehaviour mb = GameManager.Instance as UnityEngine.MonoBehaviour ?? GunGamePlugin.Instance as UnityEngine.MonoBehaviour;
+                        MonoBehaviour mb = (MonoBehaviour)GameManager.Instance ?? GunGamePlugin.Instance;
                         if (mb != null)
                         {
                             mb.StartCoroutine(DeferredDropHandling(__instance, obj, rightHand, playerId, isPlace, isThrow));
