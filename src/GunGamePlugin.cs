@@ -266,8 +266,8 @@ namespace GunGamePlus
                         {
                             controller.playerCamera.enabled = true;
                             controller.playerCamera.gameObject.SetActive(true);
-                            var ag = controller.playerCamera.GetComponent<AudioListener>();
-                            if (ag != null && !ag.enabled) ag.enabled = true;
+                            var camListener = controller.playerCamera.GetComponent<AudioListener>();
+                            if (camListener != null && !camListener.enabled) camListener.enabled = true;
                         }
 
                         // Movement is not restored while the stun manager reports the player as

@@ -74,10 +74,10 @@ namespace GunGamePlus.Patches
 
                 if (__instance.IsOwner)
                 {
-                    int mId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
+                    int playerId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
                     // canMove is written only when it is currently false, so the setter isn't
                     // called every frame.
-                    if (!GunGameStunManager.IsPlayerStunned(mId) && !__instance.sync___get_value_canMove())
+                    if (!GunGameStunManager.IsPlayerStunned(playerId) && !__instance.sync___get_value_canMove())
                     {
                         __instance.sync___set_value_canMove(true, true);
                     }
@@ -102,24 +102,24 @@ namespace GunGamePlus.Patches
         {
             if (!GunGameConfig.Enabled.Value || __instance == null) return;
 
-            int mId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
-            GunGameStunManager.MarkPlayerStunned(mId, time);
+            int playerId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
+            GunGameStunManager.MarkPlayerStunned(playerId, time);
         }
 
         public static void UnfreezePlayerServerPostfix(PlayerHealth __instance)
         {
             if (!GunGameConfig.Enabled.Value || __instance == null) return;
 
-            int mId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
-            GunGameStunManager.ClearPlayerStunned(mId);
+            int playerId = GunGameManager.GetPlayerIdFromObject(__instance.gameObject);
+            GunGameStunManager.ClearPlayerStunned(playerId);
         }
 
         public static void PlayerHealthTaserEnemyPrefix(PlayerHealth enemyHealth, float stunTime)
         {
             if (!GunGameConfig.Enabled.Value || enemyHealth == null) return;
 
-            int mId = GunGameManager.GetPlayerIdFromObject(enemyHealth.gameObject);
-            GunGameStunManager.MarkPlayerStunned(mId, stunTime);
+            int playerId = GunGameManager.GetPlayerIdFromObject(enemyHealth.gameObject);
+            GunGameStunManager.MarkPlayerStunned(playerId, stunTime);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace GunGamePlus.Patches
         {
             if (!GunGameConfig.Enabled.Value || enemyHealth == null) return;
 
-            int mId = GunGameManager.GetPlayerIdFromObject(enemyHealth.gameObject);
+            int playerId = GunGameManager.GetPlayerIdFromObject(enemyHealth.gameObject);
             float stunTime = 3.0f; 
             if (__instance != null)
             {
@@ -142,7 +142,7 @@ namespace GunGamePlus.Patches
                 }
                 catch { }
             }
-            GunGameStunManager.MarkPlayerStunned(mId, stunTime);
+            GunGameStunManager.MarkPlayerStunned(playerId, stunTime);
         }
 
         /// <summary>

@@ -227,10 +227,10 @@ namespace GunGamePlus.Patches
                         Settings.Instance.localPlayer = fpc;
                         Crosshair.Instance.player = fpc;
                         
-                        int mId = GunGameManager.GetPlayerIdFromObject(fpc.gameObject);
+                        int playerId = GunGameManager.GetPlayerIdFromObject(fpc.gameObject);
                         // A tracked stun keeps the player frozen; movement is restored only when
                         // no stun is recorded.
-                        if (!GunGameStunManager.IsPlayerStunned(mId))
+                        if (!GunGameStunManager.IsPlayerStunned(playerId))
                         {
                             fpc.sync___set_value_canMove(true, true);
                         }
@@ -336,8 +336,8 @@ namespace GunGamePlus.Patches
                 {
                     if (__instance.player != null)
                     {
-                        int mId = GunGameManager.GetPlayerIdFromObject(__instance.player.gameObject);
-                        if (!GunGameStunManager.IsPlayerStunned(mId))
+                        int playerId = GunGameManager.GetPlayerIdFromObject(__instance.player.gameObject);
+                        if (!GunGameStunManager.IsPlayerStunned(playerId))
                         {
                             __instance.player.sync___set_value_canMove(true, true);
                         }
