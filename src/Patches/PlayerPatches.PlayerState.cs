@@ -292,9 +292,8 @@ namespace GunGamePlus.Patches
 
                     __instance.HideHUD(false);
 
-                    Transform setupTransform = __instance.transform;
                     // Passing true also finds the HUDTween on inactive children.
-                    HUDTween hudTween = setupTransform.GetComponentInChildren<HUDTween>(true);
+                    HUDTween hudTween = __instance.transform.GetComponentInChildren<HUDTween>(true);
                     if (hudTween != null)
                         hudTween.MoveUp();
 
